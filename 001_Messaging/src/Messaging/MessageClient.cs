@@ -5,8 +5,6 @@ using Base;
 using System.Collections.Generic;
 
 namespace Messaging {
-    
-    public delegate void MessageResponseCallback(IMessage m, bool isfinal);
 
     /**
      * Like the MessageServer, this class can be used to dispatch messages. not thread safe.

@@ -3,7 +3,15 @@ using System.Net.Sockets;
 using Base;
 
 namespace Messaging {
-    public delegate void RequestContextDiedDelegate(IRequestContext rc);
+    /// <summary>
+    /// Called with the exception raised when writing a message fails.
+    /// </summary>
+    public delegate void MessageWriteFailure(Exception e);
+    /// <summary>
+    /// Called for each incoming message, with a context used to send responses back.
+    /// </summary>
+    public delegate void MessageDispatchCallback(IRequestContext md, IMessage m);
+    public delegate void MessageServerDiedDelegate();
     /**
      * This is a class that can be used to dispatch messages on the server side of a message protocol.
      *
@@ -107,15 +115,16 @@ namespace Messaging {
             while(!_stop) {
                 int requestid;
                 IMessage m = _dec.DecodeRequest(out requestid);
-                if(m != null) {
-                    try {
-                        if(!MessageHelper.IsMuted(m)){
-                            Log.WriteTrace("GOT " + StringMessageWriter.MessageToStringForLog(m));
-                        }
-                        _DispatchRequest(m, requestid);
-                    } catch(Exception e) {
-                        Base.Log.WriteError("Error processing message of type: " + m.MessageTypeName + ":\n" + e.ToString());
+                if(m == null) {
+                    break;
+                }
+                try {
+                    if(!MessageHelper.IsMuted(m)){
+                        Log.WriteTrace("GOT " + StringMessageWriter.MessageToStringForLog(m));
                     }
+                    _DispatchRequest(m, requestid);
+                } catch(Exception e) {
+                    Base.Log.WriteError("Error processing message of type: " + m.MessageTypeName + ":\n" + e.ToString());
                 }
             }
         }

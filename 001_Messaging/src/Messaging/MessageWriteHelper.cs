@@ -6,7 +6,6 @@ using System.IO;
 using System.Threading;
 
 namespace Messaging {
-    public delegate void MessageWriteFailure(Exception e);
     /**
      * This class handles writing objects to a stream.
      **/

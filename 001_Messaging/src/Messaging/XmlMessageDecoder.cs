@@ -78,21 +78,28 @@ namespace Messaging
             if (msg == null)
             {
                 // the server sent us something we don't know about. skip to the end of the message.  
-                string tagname = _r.Name;
-                int depth = _r.Depth;
                 Log.WriteError(String.Format("Invalid Type while decoding message: {0}", _r.GetAttribute("type")));
-                if (!_r.IsEmptyElement)
-                {
-                    while (_r.Read())
-                    {
-                        if (_r.NodeType == XmlNodeType.EndElement && _r.Name == tagname && _r.Depth == depth)
-                            break;
-                    }
-                }
+                SkipElement();
                 return null;
             }
             DecodeIntoMessage(msg);
             return msg;
+        }
+        /// <summary>
+        /// Moves to the end tag of the current element, found by both name and depth.
+        /// </summary>
+        void SkipElement()
+        {
+            string tagname = _r.Name;
+            int depth = _r.Depth;
+            if (!_r.IsEmptyElement)
+            {
+                while (_r.Read())
+                {
+                    if (_r.NodeType == XmlNodeType.EndElement && _r.Name == tagname && _r.Depth == depth)
+                        break;
+                }
+            }
         }
         /// <summary>
         /// Fills m from the children of the current element. It stops at the end tag whose name
@@ -122,9 +129,8 @@ namespace Messaging
                         }
                         catch (UnknownFieldException)
                         {
+                            SkipElement();
                         }
-                        // An unknown object field is not read at all. Its children are then met by
-                        // this same loop, which can set their fields on m itself.
                         if (msg != null)
                             DecodeIntoMessage(msg);
                         // These continue statements skip the end-tag check below, because the
@@ -138,20 +144,21 @@ namespace Messaging
                         if (innerm == null)
                         {
                             // the server sent us something we don't know about. skip to the end of the message.  
-                            string tagname = _r.Name;
-                            int depth = _r.Depth;
                             Log.WriteError(String.Format("Invalid Type while decoding message: {0}", val));
-                            if (!_r.IsEmptyElement)
-                            {
-                                while (_r.Read())
-                                {
-                                    if (_r.NodeType == XmlNodeType.EndElement && _r.Name == tagname && _r.Depth == depth)
-                                        break;
-                                }
-                            }
+                            SkipElement();
                         }
                         else
+                        {
+                            string fieldname = _r.Name;
                             DecodeIntoMessage(innerm);
+                            try
+                            {
+                                m.SetField(fieldname, innerm);
+                            }
+                            catch (UnknownFieldException)
+                            {
+                            }
+                        }
                         continue;
                     }
                     else if ((val = _r.GetAttribute("integer")) != null)

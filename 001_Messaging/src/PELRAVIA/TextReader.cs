@@ -279,8 +279,8 @@ public class TextReader : IReader
            _state.DataType == DataType.Document)
           {
             // The pending EndOfElementList pop runs on the next Read, so the stack count at the
-            // matching close is one more than it is now.
-            int c = _states.Count + 1;
+            // matching close is what it is now.
+            int c = _states.Count;
             while(true)
               {
                 if(!Read())

@@ -180,8 +180,7 @@ public class TextWriter : IWriter
     public void WriteInt32(string name, int v)
       {
         _Indent();
-        // Uses the current culture and has no invariant format, while Int64 uses InvariantInfo.
-        _tw.Write(name + " " + v.ToString());
+        _tw.Write(name + " " + v.ToString(NumberFormatInfo.InvariantInfo));
       }
 
     public void WriteInt64(string name, long v)
@@ -339,8 +338,6 @@ public class TextWriter : IWriter
           if(type == DataType.EndOfElementList)
             {
               WriteEndElementList();
-              // The break ends this level of recursion, and the caller then writes the closing
-              // '}'.
               break;
             }
 
@@ -400,9 +397,6 @@ public class TextWriter : IWriter
               case DataType.ElementList:
                 WriteBeginElementList(name);
                 _WriteElement(l, true);
-                // In this shown code the nested call itself writes the closing '}' when it reaches
-                // EndOfElementList, so this writes a second one.
-                WriteEndElementList();
                 break;
 
               case DataType.Document:
@@ -417,7 +411,6 @@ public class TextWriter : IWriter
                   }
 
                 _WriteElement(l, true);
-                WriteEndElementList();
                 break;
             }
         } while(is_element_list);
