@@ -67,7 +67,7 @@ namespace Eldelin
          }
       }
 
-      protected CallingThreadEvent<Action<JDictionary>> PushedEvent;
+      protected CallingThreadEvent<Action<JDictionary>> PushedEvent = new CallingThreadEvent<Action<JDictionary>>();
       public event Action<JDictionary> Pushed {
          add    { PushedEvent.Add(value); }
          remove { PushedEvent.Remove(value); }
@@ -79,6 +79,81 @@ namespace Eldelin
             InstanceV1.Start(delay_in_ms);
          if(Instance == InstanceV2)
             InstanceV2.Start(delay_in_ms);
+      }
+
+      protected void _Start(int delay_in_ms, Action go)
+      {
+         if(_nopush)
+            return;
+
+         lock(_lock)
+         {
+            // Only schedules a start when currently stopped; e captures the count so a Stop during
+            // the delay cancels this start.
+            if((_enabled % 2) == 0)
+            {
+               long e = _enabled;      // copy out the # of disables we've had
+               CallingThread.Current.DoThreadPoolWork(cx =>
+               {
+                  CallingThread.Current.AddOneShotTimer(delay_in_ms, () =>
+                  {
+                     lock(_lock)
+                     {
+                        if(e == _enabled) {
+                           _enabled++;
+                           go();
+                        }
+                     }
+                  });
+               });
+            }
+         }
+      }
+
+      protected void _Stop(CancellationTokenSource ctok_source)
+      {
+         if(_nopush)
+            return;
+
+         lock(_lock)   // make sure we don't come in and mess things up
+         {
+            ctok_source.Cancel();
+            _inprogress = false;
+
+            // When running, Stop moves the counter to even. When already stopped, it adds 2, which
+            // still invalidates any pending delayed start.
+            if((_enabled % 2) == 1) {
+               _enabled++;
+               return; // don't clear retries, so we  don't really retry harder (so we don't look like a zombie)
+            }
+
+            _enabled += 2;
+         }
+      }
+
+      protected void _ReGo(Action go, int version)
+      {
+         // Skips scheduling while a connect is already pending, so overlapping failures schedule
+         // only one retry.
+         if(_inprogress)
+            return;
+         if(_nopush)
+            return;
+
+         lock(_lock)   // make sure we don't come in and mess things up
+         {
+            // Randomized, growing delay; with _pushtimeout at 100000 and _retries at 3, the wait
+            // falls anywhere in 0 to 299999 ms.
+            var timeout = _r.Next(_pushtimeout * _retries++);
+
+            if (ZalsabexPush.PushVersion == version)
+            {
+               Log.WriteTrace("[push{0}] retrying connection in {1}ms", version, timeout);
+            }
+
+            _inprogress = true;
+            CallingThread.Current.AddOneShotTimer(timeout, go);
+         }
       }
 
       private static void ev_push_version_bits_changed(Bit bit)
@@ -165,77 +240,17 @@ namespace Eldelin
 
       public override void Start(int delay_in_ms = 0)
       {
-         if(_nopush)
-            return;
-
-         lock(_lock)
-         {
-            // Only schedules a start when currently stopped; e captures the count so a Stop during
-            // the delay cancels this start.
-            if((_enabled % 2) == 0)
-            {
-               long e = _enabled;      // copy out the # of disables we've had
-               CallingThread.Current.DoThreadPoolWork(cx =>
-               {
-                  CallingThread.Current.AddOneShotTimer(delay_in_ms, () =>
-                  {
-                     lock(_lock)
-                     {
-                        if(e == _enabled) {
-                           _enabled++;
-                           Go();
-                        }
-                     }
-                  });
-               });
-            }
-         }
+         _Start(delay_in_ms, Go);
       }
 
       public void Stop()
       {
-         if(_nopush)
-            return;
-
-         lock(_lock)   // make sure we don't come in and mess things up
-         {
-            _ctok_source.Cancel();
-            _inprogress = false;
-
-            // When running, Stop moves the counter to even. When already stopped, it adds 2, which
-            // still invalidates any pending delayed start.
-            if((_enabled % 2) == 1) {
-               _enabled++;
-               return; // don't clear retries, so we  don't really retry harder (so we don't look like a zombie)
-            }
-
-            _enabled += 2;
-         }
+         _Stop(_ctok_source);
       }
 
       private void ReGo()
       {
-         // Skips scheduling while a connect is already pending, so overlapping failures schedule
-         // only one retry.
-         if(_inprogress)
-            return;
-         if(_nopush)
-            return;
-
-         lock(_lock)   // make sure we don't come in and mess things up
-         {
-            // Randomized, growing delay; with _pushtimeout at 100000 and _retries at 3, the wait
-            // falls anywhere in 0 to 299999 ms.
-            var timeout = _r.Next(_pushtimeout * _retries++);
-
-            if (ZalsabexPush.PushVersion == 2)
-            {
-               Log.WriteTrace("[push2] retrying connection in {0}ms", timeout);
-            }
-
-            _inprogress = true;
-            CallingThread.Current.AddOneShotTimer(timeout, Go);
-         }
+         _ReGo(Go, 2);
       }
 
       private void Go()

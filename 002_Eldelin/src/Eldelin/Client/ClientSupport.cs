@@ -63,7 +63,7 @@ namespace Eldelin.Client {
 
                         try {
                             string dmesg;
-                            if (Utils.RunProcess("dmesg", null, out dmesg) != 0) {
+                            if (Utils.RunProcess("dmesg", null, out dmesg) == 0) {
                                 entry = new ZipEntry("dmesg.txt");
                                 zip.PutNextEntry(entry);
                                 byte[] text = Encoding.UTF8.GetBytes(dmesg);

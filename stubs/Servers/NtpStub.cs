@@ -1,0 +1,9 @@
+namespace Stubs
+{
+    public static class NtpStub
+    {
+        public static void Start(string[] args)
+        {
+        }
+    }
+}
