@@ -37,6 +37,7 @@ namespace Eldelin {
                         await tcp.GetStream().WriteAsync(cmd, 0, cmd.Length);
                         Guid g;
                         if (!UID.TryDecodeGUID(path[1], out g)) {
+                            tcp.Close();
                             Dispose();
                             return;
                         }
