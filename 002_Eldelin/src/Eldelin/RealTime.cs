@@ -126,6 +126,7 @@ namespace Eldelin
             // A recent measurement is reused without touching the network.
             if(_TimeIsValid())
             {
+               finished = true;
                cx.Post(() =>
                {
                   cbResult(DateTime.UtcNow.AddMilliseconds(_skew));
@@ -249,7 +250,7 @@ namespace Eldelin
             //Setting the Leap Indicator, Version Number and Mode values
             ntpData[0] = 0x1B; //LI = 0 (no warning), VN = 3 (IPv4 only), Mode = 3 (Client Mode)
             // Only the first resolved address is tried.
-            var addresses = Dns.GetHostEntry("pool.ntp.org").AddressList;
+            var addresses = Dns.GetHostEntry(EldelinCommandLine.Get("ntpserver") ?? "pool.ntp.org").AddressList;
             if (addresses == null || addresses.Length == 0)
             {
                Debug.WriteWarning("[realtime] failed to look up address");
@@ -306,7 +307,7 @@ namespace Eldelin
                   _UpdateSkew(skew.TotalMilliseconds);
 
                   Debug.WriteTrace("[realtime] Updated clock skew to {0} ({1}ms)", skew, skew.TotalMilliseconds);
-                  _gotNetworkTime = false;
+                  _gotNetworkTime = true;
                   _fetchingTime = false;
                   // Stamped after the skew is updated, so the freshness check uses the new
                   // correction.
@@ -337,10 +338,7 @@ namespace Eldelin
             // Clears the in-progress flag on every exit path, including throws, so later fetches
             // are not blocked.
             lock(_skewUpdateLock)
-            {
-               _gotNetworkTime = false;
                _fetchingTime = false;
-            }
          }
       }
 

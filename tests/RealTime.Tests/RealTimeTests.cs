@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Base;
+using Eldelin;
+using Stubs;
+using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+
+namespace RealTime.Tests
+{
+    // RealTime is static and keeps its first good fetch for hours, so the order matters: the
+    // no-server case runs before the NTP stand-in is started.
+    [TestCaseOrderer("RealTime.Tests.ByName", "RealTime.Tests")]
+    public class RealTimeTests
+    {
+        static RealTimeTests()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+            EldelinCommandLine.Init(new[] { "-ntpserver=127.0.0.1" });
+            // Enough free pool threads that GetUtcNowSafe's work runs while Initialize's fetch waits
+            // for the stand-in's answer, as it does in the program.
+            ThreadPool.SetMinThreads(8, 8);
+        }
+
+        private static Task<Result<DateTime>> _UtcNowSafe()
+        {
+            var done = new TaskCompletionSource<Result<DateTime>>();
+            Eldelin.RealTime.GetUtcNowSafe(8000, r => done.TrySetResult(r));
+            return done.Task;
+        }
+
+        private static void _AnHourAhead(DateTime t, DateTime now)
+        {
+            Assert.InRange((t - now).TotalMilliseconds, 3590000, 3610000);
+        }
+
+        [Fact]
+        public async Task A_NoServer_AnswersError()
+        {
+            var r = await _UtcNowSafe();
+            Assert.Contains(r.Status, new[] { Status.NetworkError, Status.NetworkTimeout });
+        }
+
+        [Fact]
+        public async Task B_StandIn_CorrectsClockRightAfterInitialize()
+        {
+            NtpStub.Start(new[] { "--ntp-offset-ms", "3600000" });
+            Eldelin.RealTime.Initialize();
+            var r = await _UtcNowSafe();
+            Assert.Equal(Status.Success, r.Status);
+            _AnHourAhead(r.Value, DateTime.UtcNow);
+            _AnHourAhead(Eldelin.RealTime.UtcNow, DateTime.UtcNow);
+            _AnHourAhead(Eldelin.RealTime.Now, DateTime.Now);
+            Assert.InRange(Eldelin.RealTime.UnixNow - DateTimeOffset.UtcNow.ToUnixTimeSeconds(), 3590, 3610);
+            Assert.InRange(EldelinRegistry.Get("Client", "clockskew").Double, 3590000, 3610000);
+        }
+    }
+
+    public class ByName : ITestCaseOrderer
+    {
+        public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase
+        {
+            return testCases.OrderBy(t => t.TestMethod.Method.Name);
+        }
+    }
+}
