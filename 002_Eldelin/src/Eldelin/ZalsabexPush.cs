@@ -81,6 +81,17 @@ namespace Eldelin
             InstanceV2.Start(delay_in_ms);
       }
 
+      protected void _Init(string deviceid, string info, string pushconnurl)
+      {
+         _device_id = deviceid;
+         _cache_myinfo = info;
+         _pushconnurl = pushconnurl;
+         _nopush = EldelinCommandLine.Get("nopush") == "1";
+         _pushtimeout = System.Convert.ToInt32(EldelinCommandLine.Get("pushtimeoutms") ?? "100000");
+
+         Bits.SetMyInfo("pushid", _device_id);
+      }
+
       protected void _Start(int delay_in_ms, Action go)
       {
          if(_nopush)
@@ -199,14 +210,8 @@ namespace Eldelin
 
       public ZalsabexPushVer2(string deviceid, string info)
       {
-         _device_id = deviceid;
-         _cache_myinfo = info;
          // A command-line override takes precedence over the default URL.
-         _pushconnurl = EldelinCommandLine.Get("push2url") ?? "https://push-manager.example/1/connect";
-         _nopush = EldelinCommandLine.Get("nopush") == "1";
-         _pushtimeout = System.Convert.ToInt32(EldelinCommandLine.Get("pushtimeoutms") ?? "100000");
-
-         Bits.SetMyInfo("pushid", _device_id);
+         _Init(deviceid, info, EldelinCommandLine.Get("push2url") ?? "https://push-manager.example/1/connect");
          _ctok_source = new CancellationTokenSource();
 
          try

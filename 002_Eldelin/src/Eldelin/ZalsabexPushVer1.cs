@@ -16,13 +16,7 @@ namespace Eldelin
 
       public ZalsabexPushVer1(string deviceid, string info)
       {
-         _device_id = deviceid;
-         _cache_myinfo = info;
-         _pushconnurl = EldelinCommandLine.Get("pushurl") ?? "https://push.example/1/poll";
-         _nopush = EldelinCommandLine.Get("nopush") == "1";
-         _pushtimeout = System.Convert.ToInt32(EldelinCommandLine.Get("pushtimeoutms") ?? "100000");
-
-         Bits.SetMyInfo("pushid", _device_id);
+         _Init(deviceid, info, EldelinCommandLine.Get("pushurl") ?? "https://push.example/1/poll");
       }
 
       public override void Start(int delay_in_ms = 0)
