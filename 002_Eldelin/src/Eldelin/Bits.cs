@@ -13,11 +13,8 @@ namespace Eldelin
 
       public event Action<Bit> Changed;
 
-      public string Name { get; private set; }
-
       internal Bit(string name)
       {
-         Name = name;
          _value = EldelinCommandLine.Get(name);
       }
 

@@ -62,12 +62,10 @@ namespace Eldelin
 
    public class RemoteSupportCommand
    {
-      public string Name { get; private set; }
       public Action<Zalsabex.Moo.MooRequestContext, Zalsabex.Moo.MooMessage> Action { get; private set; }
 
-      public RemoteSupportCommand(string name, Action<Zalsabex.Moo.MooRequestContext, Zalsabex.Moo.MooMessage> action)
+      public RemoteSupportCommand(Action<Zalsabex.Moo.MooRequestContext, Zalsabex.Moo.MooMessage> action)
       {
-         Name = name;
          Action = action;
       }
    }
@@ -81,7 +79,7 @@ namespace Eldelin
       public void Register(string name, Action<Zalsabex.Moo.MooRequestContext, Zalsabex.Moo.MooMessage> action)
       {
          lock(_commands)
-            _commands[name] = new RemoteSupportCommand(name, action);
+            _commands[name] = new RemoteSupportCommand(action);
       }
 
       public RemoteSupportCommand Get(string name)
