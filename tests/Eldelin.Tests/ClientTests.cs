@@ -39,6 +39,7 @@ namespace Eldelin.Tests
          File.WriteAllText(Path.Combine(datadir, "Settings", "some_setting"), "on");
          EldelinRegistry.Get("Test", "value").Double = 1.5;
          Log.WriteWarning("support package log line");
+         File.WriteAllText(Path.Combine(datadir, "Logs", "_private.txt"), "private");
          ClientSupport.AddClientInfoDelegate(() => new[] { Tuple.Create("Client state", "client info text") });
          ClientSupport.AddClientFilesDelegate(() => new[] { Tuple.Create("../a\\b", "/c.txt", Encoding.UTF8.GetBytes("file body")) });
 
@@ -48,6 +49,7 @@ namespace Eldelin.Tests
             Assert.Contains("Client state", Read(zip, "system_info.txt"));
             Assert.Contains("client info text", Read(zip, "system_info.txt"));
             Assert.Contains("support package log line", Read(zip, "ZalsabexLogs/log.txt"));
+            Assert.Null(zip.GetEntry("ZalsabexLogs/_private.txt"));
             Assert.Equal("on", Read(zip, "ZalsabexSettings/some_setting"));
             Assert.Equal("1.5", Read(zip, "ZalsabexRegistry/Test/value"));
             Assert.Equal("file body", Read(zip, "a/b/c.txt"));

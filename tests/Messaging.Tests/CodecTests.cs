@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using Xunit;
 
@@ -16,6 +17,7 @@ namespace Messaging.Tests
             m.SetField("l", 1L << 40);
             m.SetField("d", 2.25);
             m.SetField("s", "<&'\" é");
+            m.SetField("w", " ");
             m.SetField("b", new byte[] { 0, 255 });
             m.SetField("e", new byte[0]);
             m.SetField("t", true);
@@ -30,6 +32,37 @@ namespace Messaging.Tests
             string xml = XmlMessageHelper.EncodeTextMessage(m);
             Assert.Contains("<msg messagetype='U'><n integer='1' /></msg><r integer='1' /><r integer='2' />", xml);
             Assert.Equal(xml, XmlMessageHelper.EncodeTextMessage(XmlMessageHelper.DecodeTextMessage(xml)));
+        }
+
+        [Fact]
+        public void XmlNumbersWrittenUnderSwedishCultureReadBackInvariant()
+        {
+            var m = new DynamicMessage { MessageTypeName = "T" };
+            m.SetField("i", -5);
+            m.SetField("l", -1L << 40);
+            m.SetField("d", -1.5);
+            CultureInfo old = CultureInfo.CurrentCulture;
+            string xml;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("sv-SE");
+                xml = XmlMessageHelper.EncodeTextMessage(m);
+                CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+                Assert.Equal("T={ i=-5 l=-1099511627776 d=-1.5 }", StringMessageWriter.MessageToStringForLog(XmlMessageHelper.DecodeTextMessage(xml)));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = old;
+            }
+        }
+
+        [Fact]
+        public void XmlEndsAContainerOnlyAtItsOwnDepth()
+        {
+            IMessage m = XmlMessageHelper.DecodeTextMessage("<messages><message type='T'><message>boom</message><code integer='7' /></message></messages>");
+            Assert.Equal("T={ message='boom' code=7 }", StringMessageWriter.MessageToStringForLog(m));
+            m = XmlMessageHelper.DecodeTextMessage("<messages><message type='T'><o object='true'><o>x</o><p integer='1' /></o></message></messages>");
+            Assert.Equal("T={ o={ o='x' p=1 } }", StringMessageWriter.MessageToStringForLog(m));
         }
 
         [Fact]

@@ -139,6 +139,24 @@ namespace Messaging.Tests
         }
 
         [Fact]
+        public void NumbersEndRightBeforeTheNextToken()
+        {
+            var r = _Reader("V1 { L { a -5} h 0x1F}");
+            r.Read();
+            r.Read();
+            Assert.Equal("L", r.Name);
+            r.Read();
+            Assert.Equal(("a", -5), (r.Name, r.Int32));
+            r.Read();
+            Assert.Equal(DataType.EndOfElementList, r.DataType);
+            r.Read();
+            Assert.Equal(("h", 31), (r.Name, r.Int32));
+            r.Read();
+            Assert.Equal(DataType.EndOfElementList, r.DataType);
+            Assert.False(r.Read());
+        }
+
+        [Fact]
         public void BadInputGivesParseErrors()
         {
             var r = _Reader("V1 {\n a 1.2.3 }");

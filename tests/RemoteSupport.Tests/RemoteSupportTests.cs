@@ -91,9 +91,10 @@ namespace RemoteSupportTests
             Assert.Equal("application/json", r[1].GetProperty("contentType").GetString());
             Assert.Equal("{\"n\":1}", r[0].GetProperty("content").GetRawText());
             Assert.Equal("{\"a\":[1,\"b\"]}", r[1].GetProperty("content").GetRawText());
-            foreach (var (name, message) in new[] { ("echo", "invalid content type NULL"), ("fail", "broken") })
+            foreach (var (name, json, message) in new[] { ("echo", null, "invalid content type NULL"),
+                ("echo", "{", "could not parse content into a JSON object: {"), ("fail", null, "broken") })
             {
-                r = await _Post(name);
+                r = await _Post(name, json);
                 Assert.Equal("complete:UnexpectedError", _Names(r));
                 Assert.Equal(message, r[0].GetProperty("content").GetProperty("message").GetString());
             }

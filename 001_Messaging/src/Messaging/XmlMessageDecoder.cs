@@ -1,5 +1,6 @@
 using System;
 using Base;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Xml;
@@ -70,7 +71,7 @@ namespace Messaging
             // Only the exact value "true" makes a message nonfinal.
             isFinal = _r.GetAttribute("nonfinal") != "true";
             string ridstr = _r.GetAttribute("requestid");
-            requestId = ridstr == null ? 0 : int.Parse(ridstr);
+            requestId = ridstr == null ? 0 : int.Parse(ridstr, NumberFormatInfo.InvariantInfo);
             IMessage msg = MessageTypeManager.GetInstance(_r.GetAttribute("type"));
             // Unknown message types are skipped up to their matching end tag, found by both name
             // and depth so that a nested element of the same name does not stop the skip early.
@@ -102,13 +103,14 @@ namespace Messaging
             }
         }
         /// <summary>
-        /// Fills m from the children of the current element. It stops at the end tag whose name
-        /// matches the element it started on. The type attributes are checked in a fixed order, and
+        /// Fills m from the children of the current element. It stops at the end tag whose name and
+        /// depth match the element it started on. The type attributes are checked in a fixed order, and
         /// an element with none of them is a string.
         /// </summary>
         void DecodeIntoMessage(IMessage m)
         {
             string curtagname = _r.Name;
+            int curdepth = _r.Depth;
             if (_r.IsEmptyElement)
                 return;
             while (_r.Read())
@@ -166,7 +168,7 @@ namespace Messaging
                         // it's of type int
                         try
                         {
-                            m.SetField(_r.Name, int.Parse(val));
+                            m.SetField(_r.Name, int.Parse(val, NumberFormatInfo.InvariantInfo));
                         }
                         catch (UnknownFieldException)
                         {
@@ -177,7 +179,7 @@ namespace Messaging
                         // it's of type real
                         try
                         {
-                            m.SetField(_r.Name, double.Parse(val));
+                            m.SetField(_r.Name, double.Parse(val, NumberFormatInfo.InvariantInfo));
                         }
                         catch (UnknownFieldException)
                         {
@@ -199,7 +201,7 @@ namespace Messaging
                             {
                             }
                         }
-                        else if (_r.Read() && _r.NodeType == XmlNodeType.Text)
+                        else if (_r.Read() && (_r.NodeType == XmlNodeType.Text || _r.NodeType == XmlNodeType.Whitespace || _r.NodeType == XmlNodeType.SignificantWhitespace))
                         {
                             try
                             {
@@ -227,7 +229,7 @@ namespace Messaging
                     {
                         try
                         {
-                            m.SetField(_r.Name, long.Parse(val));
+                            m.SetField(_r.Name, long.Parse(val, NumberFormatInfo.InvariantInfo));
                         }
                         catch (UnknownFieldException)
                         {
@@ -278,7 +280,7 @@ namespace Messaging
                             {
                             }
                         }
-                        else if (_r.Read() && _r.NodeType == XmlNodeType.Text)
+                        else if (_r.Read() && (_r.NodeType == XmlNodeType.Text || _r.NodeType == XmlNodeType.Whitespace || _r.NodeType == XmlNodeType.SignificantWhitespace))
                         {
                             try
                             {
@@ -301,7 +303,7 @@ namespace Messaging
                     }
                 }
                 // think this is pretty ugly
-                if (_r.NodeType == XmlNodeType.EndElement && _r.Name == curtagname)
+                if (_r.NodeType == XmlNodeType.EndElement && _r.Name == curtagname && _r.Depth == curdepth)
                     break;
             }
             // If the stream ends before the closing tag, the reader is not on an end element and

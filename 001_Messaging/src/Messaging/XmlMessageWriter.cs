@@ -1,5 +1,6 @@
 using System;
 using Base;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Xml;
@@ -24,7 +25,7 @@ namespace Messaging
             if (!isFinal)
                 _xw.WriteAttributeString("nonfinal", "true");
             if (requestId != 0)
-                _xw.WriteAttributeString("requestid", requestId.ToString());
+                _xw.WriteAttributeString("requestid", requestId.ToString(NumberFormatInfo.InvariantInfo));
         }
 
         public void BeginArray(string name)
@@ -71,7 +72,7 @@ namespace Messaging
         public void WriteField(string name, int value)
         {
             _xw.WriteStartElement(name);
-            _xw.WriteAttributeString("integer", value.ToString());
+            _xw.WriteAttributeString("integer", value.ToString(NumberFormatInfo.InvariantInfo));
             _xw.WriteEndElement();
         }
         /// <summary>
@@ -111,8 +112,7 @@ namespace Messaging
         public void WriteField(string name, double value)
         {
             _xw.WriteStartElement(name);
-            // Formatted with the current culture, while the decoder parses with double.Parse.
-            _xw.WriteAttributeString("real", value.ToString());
+            _xw.WriteAttributeString("real", value.ToString(NumberFormatInfo.InvariantInfo));
             _xw.WriteEndElement();
         }
         public void WriteField(string name, byte[] value)
@@ -144,7 +144,7 @@ namespace Messaging
         public void WriteField(string name, long value)
         {
             _xw.WriteStartElement(name);
-            _xw.WriteAttributeString("integer64", value.ToString());
+            _xw.WriteAttributeString("integer64", value.ToString(NumberFormatInfo.InvariantInfo));
             _xw.WriteEndElement();
         }
         /// <summary>

@@ -368,6 +368,7 @@ class _Lexer
                       r.IntValue = Int32.Parse(s, NumberStyles.HexNumber);
 
                       yield return r;
+                      keep = true;
                       goto LOOP;
                     }
 
@@ -559,6 +560,7 @@ class _Lexer
 
                       END_NUMBER:
                       yield return r;
+                      keep = true;
                     }
                 }
             }

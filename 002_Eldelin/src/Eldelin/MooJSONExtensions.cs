@@ -13,14 +13,14 @@ namespace Eldelin {
             try {
                 jtext = msg.Content.AsString();
             } catch (System.Exception e) {
-                throw new System.Exception(string.Format("could not parse content into a JSON object: {0}", msg.Content.AsString()), e);
+                throw new System.Exception(string.Format("could not get content from moo message"), e);
             }
 
             try {
                 return (JDictionary)JSON.JsonDecode(jtext);
             }
             catch (System.Exception e) {
-                throw new System.Exception(string.Format("could not get content from moo message"), e);
+                throw new System.Exception(string.Format("could not parse content into a JSON object: {0}", msg.Content.AsString()), e);
             }
         }
 

@@ -234,16 +234,16 @@ namespace Eldelin
 
       private static void _FetchTimeFromServer(ResultCallback<double> cb)
       {
+         // Checking and setting the flag under the lock lets only one caller proceed; the early
+         // return comes before the try, so only the caller that set the flag clears it.
+         lock(_skewUpdateLock)
+         {
+            if(_fetchingTime)
+               return;
+            _fetchingTime = true;
+         }
          try
          {
-            // Checking and setting the flag under the lock lets only one caller proceed; the early
-            // return still runs the finally block.
-            lock(_skewUpdateLock)
-            {
-               if(_fetchingTime)
-                  return;
-               _fetchingTime = true;
-            }
             Debug.WriteTrace("[realtime] fetching time from NTP server");
             // NTP message size - 16 bytes of the digest (RFC 2030)
             var ntpData = new byte[48];

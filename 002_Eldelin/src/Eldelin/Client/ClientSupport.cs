@@ -76,7 +76,7 @@ namespace Eldelin.Client {
                         etcdir = Path.Combine(datadir, "Logs");
                         if (Directory.Exists(etcdir)) {
                             foreach (var etcfile in Directory.GetFiles(etcdir)) {
-                                if (etcfile.Length > 0 && etcfile[0] != '_') {
+                                if (etcfile.Length > 0 && Path.GetFileName(etcfile)[0] != '_') {
                                     entry = new ZipEntry("ZalsabexLogs/" + Path.GetFileName(etcfile));
                                     zip.PutNextEntry(entry);
                                     using (var txt = File.Open(etcfile, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete | FileShare.Write)) {
@@ -90,7 +90,7 @@ namespace Eldelin.Client {
                             etcdir = Path.Combine(raatdir, "Logs");
                             if (Directory.Exists(etcdir)) {
                                 foreach (var etcfile in Directory.GetFiles(etcdir)) {
-                                    if (etcfile.Length > 0 && etcfile[0] != '_') {
+                                    if (etcfile.Length > 0 && Path.GetFileName(etcfile)[0] != '_') {
                                         entry = new ZipEntry("RAATServerLogs/" + Path.GetFileName(etcfile));
                                         zip.PutNextEntry(entry);
                                         using (var txt = File.Open(etcfile, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete | FileShare.Write)) {
