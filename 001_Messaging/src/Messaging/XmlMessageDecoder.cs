@@ -201,7 +201,7 @@ namespace Messaging
                             {
                             }
                         }
-                        else if (_r.Read() && (_r.NodeType == XmlNodeType.Text || _r.NodeType == XmlNodeType.Whitespace || _r.NodeType == XmlNodeType.SignificantWhitespace))
+                        else if (_r.Read() && _r.NodeType == XmlNodeType.Text)
                         {
                             try
                             {

@@ -20,7 +20,7 @@ namespace Eldelin {
                 return (JDictionary)JSON.JsonDecode(jtext);
             }
             catch (System.Exception e) {
-                throw new System.Exception(string.Format("could not parse content into a JSON object: {0}", msg.Content.AsString()), e);
+                throw new System.Exception(string.Format("could not parse content into a JSON object: {0}", jtext), e);
             }
         }
 
