@@ -16,7 +16,7 @@ namespace Messaging.Tests
             m.SetField("i", -5);
             m.SetField("l", 1L << 40);
             m.SetField("d", 2.25);
-            m.SetField("s", "<&'\" é");
+            m.SetField("s", "<&'\" é\U0001F600");
             m.SetField("w", " ");
             m.SetField("b", new byte[] { 0, 255 });
             m.SetField("e", new byte[0]);
@@ -30,6 +30,7 @@ namespace Messaging.Tests
             m.SetField("r", 1);
             m.SetField("r", 2);
             string xml = XmlMessageHelper.EncodeTextMessage(m);
+            Assert.Contains(" &#233;&#128512;</s>", xml);
             Assert.Contains("<msg messagetype='U'><n integer='1' /></msg><r integer='1' /><r integer='2' />", xml);
             Assert.Equal(xml, XmlMessageHelper.EncodeTextMessage(XmlMessageHelper.DecodeTextMessage(xml)));
         }

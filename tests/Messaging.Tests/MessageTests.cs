@@ -56,6 +56,16 @@ namespace Messaging.Tests
         }
 
         [Fact]
+        public void WriteHelperStartsAgainAfterAWaitedStop()
+        {
+            var h = new MessageWriteHelper(new XmlMessageEncoder(new System.IO.StringWriter()), false, System.TimeSpan.FromMilliseconds(10));
+            h.Start();
+            h.Stop(true);
+            h.Start();
+            h.Stop(true);
+        }
+
+        [Fact]
         public void CustomLogAndPrettyPrintMessagesUseTheirOwnText()
         {
             Assert.Equal("custom", StringMessageWriter.MessageToStringForLog(new Probe()));

@@ -141,7 +141,7 @@ namespace Messaging.Tests
         [Fact]
         public void NumbersEndRightBeforeTheNextToken()
         {
-            var r = _Reader("V1 { L { a -5} h 0x1F}");
+            var r = _Reader("V1 { L { a -5} h 0x1F z 0}");
             r.Read();
             r.Read();
             Assert.Equal("L", r.Name);
@@ -151,6 +151,8 @@ namespace Messaging.Tests
             Assert.Equal(DataType.EndOfElementList, r.DataType);
             r.Read();
             Assert.Equal(("h", 31), (r.Name, r.Int32));
+            r.Read();
+            Assert.Equal(("z", 0), (r.Name, r.Int32));
             r.Read();
             Assert.Equal(DataType.EndOfElementList, r.DataType);
             Assert.False(r.Read());
@@ -164,6 +166,18 @@ namespace Messaging.Tests
             Assert.Equal(2, Assert.Throws<ParseException>(() => r.Read()).Line);
             Assert.StartsWith("Expected 'V1'", Assert.Throws<ParseException>(() => _Reader("").Read()).Message);
             Assert.Equal(2u, Assert.Throws<InvalidDocumentVersionException>(() => _Reader("V2 {").Read()).Version);
+        }
+
+        [Fact]
+        public void StreamReaderSkipsLongRunsAndRejectsShortReads()
+        {
+            var data = new byte[24];
+            data[23] = 9;
+            var r = new MyBinaryStreamReader(new MemoryStream(data));
+            r.SkipBytes(20);
+            Assert.Equal(9, r.ReadInt32());
+            r = new MyBinaryStreamReader(new MemoryStream(new byte[4]));
+            Assert.Throws<EndOfStreamException>(() => r.ReadBytes(8));
         }
     }
 }

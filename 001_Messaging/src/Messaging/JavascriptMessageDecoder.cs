@@ -12,7 +12,9 @@ namespace Messaging
     /// </summary>
     public class JavascriptMessageDecoder : IMessageDecoder
     {
+        const int MaxDepth = 64;
         TextReader _r;
+        int _depth;
 
         public JavascriptMessageDecoder(Stream s)
             : this(new StreamReader(s))
@@ -45,6 +47,7 @@ namespace Messaging
                 return null;
             }
             requestid = _ReadIntegerToColon();
+            _depth = 0;
             return _ReadMessage();
         }
         IMessage _ReadMessage()
@@ -59,16 +62,19 @@ namespace Messaging
         }
         /// <summary>
         /// Each field is a length-prefixed name, then a one-letter type, then the value. A bare 'e'
-        /// where a name would start closes the object, and nested objects recurse, so depth follows
-        /// the input.
+        /// where a name would start closes the object, and nested objects recurse up to MaxDepth
+        /// levels.
         /// </summary>
         void _ReadObject(IMessage instance)
         {
+            if (++_depth > MaxDepth)
+                throw new FormatException("nesting too deep");
             while (true)
             {
                 if (_PeekChar() == 'e')
                 {
                     _ReadChar();
+                    _depth--;
                     return;
                 }
                 string fieldname = _ReadPrefixedString();

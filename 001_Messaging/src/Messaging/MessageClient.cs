@@ -126,7 +126,7 @@ namespace Messaging {
         }
 
         public IMessage SendSyncRequest(IMessage m) {
-            AutoResetEvent a = new AutoResetEvent(false);
+            using AutoResetEvent a = new AutoResetEvent(false);
             IMessage ret = null;
             m.Validate("");
             SendRequest(m, delegate(IMessage mp, bool isFinal) {

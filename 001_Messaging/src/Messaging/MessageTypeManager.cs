@@ -26,7 +26,7 @@ namespace Messaging {
             Type tp = null;
             foreach(System.Reflection.Assembly a in AppDomain.CurrentDomain.GetAssemblies()) {
                 Type t = a.GetType(name);
-                if(t != null && !t.IsAbstract && typeof(IMessage).IsAssignableFrom(t)) {
+                if(t != null && !t.IsAbstract && typeof(IMessage).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null) {
                     tp = t;
                     break;
                 }

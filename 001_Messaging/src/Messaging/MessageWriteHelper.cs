@@ -53,6 +53,7 @@ namespace Messaging {
                     if(_t != null) {
                         throw new InvalidOperationException();
                     }
+                    _stop = false;
                     _t = new Thread(new ThreadStart(_Go), 256 * 1024);
                     _t.IsBackground = true;
                     _t.Start();
@@ -61,7 +62,6 @@ namespace Messaging {
         }
         private void _Go() {
             _Message m = new _Message();
-            _stop = false;
             while(!_stop) {
                 bool got = true;
                 if(_span == null) {
@@ -120,7 +120,7 @@ namespace Messaging {
             Thread t = null;
             lock(_lock) {
                 _stop = true;
-                if(_syncwrites) {
+                if(!_syncwrites) {
                     t = _t;
                     _t = null;
                 }

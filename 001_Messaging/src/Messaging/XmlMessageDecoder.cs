@@ -13,6 +13,7 @@ namespace Messaging
     /// </summary>
     public class XmlMessageDecoder : IMessageDecoder
     {
+        const int MaxDepth = 64;
         private XmlTextReader _r;
 
         public XmlMessageDecoder(Stream s)
@@ -32,8 +33,10 @@ namespace Messaging
         }
         private void _Init()
         {
-            // A null resolver keeps external entities and DTDs from being fetched while reading.
+            // A null resolver keeps external entities and DTDs from being fetched while reading, and
+            // a document with a DTD is rejected.
             _r.XmlResolver = null;
+            _r.DtdProcessing = DtdProcessing.Prohibit;
             // The constructor reads as far as the root element and fails unless it is <messages>.
             if (!_r.Read())
             {
@@ -104,13 +107,16 @@ namespace Messaging
         }
         /// <summary>
         /// Fills m from the children of the current element. It stops at the end tag whose name and
-        /// depth match the element it started on. The type attributes are checked in a fixed order, and
-        /// an element with none of them is a string.
+        /// depth match the element it started on, and rejects elements nested deeper than MaxDepth.
+        /// The type attributes are checked in a fixed order, and an element with none of them is a
+        /// string.
         /// </summary>
         void DecodeIntoMessage(IMessage m)
         {
             string curtagname = _r.Name;
             int curdepth = _r.Depth;
+            if (curdepth > MaxDepth)
+                throw new MessageFormatException();
             if (_r.IsEmptyElement)
                 return;
             while (_r.Read())

@@ -76,15 +76,17 @@ namespace Messaging
             _xw.WriteEndElement();
         }
         /// <summary>
-        /// Keeps ASCII letters, digits and white space and writes every other char as a decimal
-        /// character reference. For example "a&lt;b" becomes "a&amp;#60;b". This output is written
-        /// raw, so nothing gets escaped a second time.
+        /// Keeps ASCII letters, digits and white space and writes every other character as a decimal
+        /// character reference, a surrogate pair as one reference to its code point. For example
+        /// "a&lt;b" becomes "a&amp;#60;b". This output is written raw, so nothing gets escaped a
+        /// second time.
         /// </summary>
         static string fix(string s)
         {
             StringBuilder sb = new StringBuilder();
-            foreach (char c in s)
+            for (int i = 0; i < s.Length; i++)
             {
+                char c = s[i];
                 if ((c >= 'a' && c <= 'z') ||
                     (c >= 'A' && c <= 'Z') ||
                     Char.IsWhiteSpace(c) ||
@@ -93,7 +95,10 @@ namespace Messaging
                 else
                 {
                     sb.Append("&#");
-                    sb.Append((int)c);
+                    if (Char.IsSurrogatePair(s, i))
+                        sb.Append(Char.ConvertToUtf32(s[i], s[++i]));
+                    else
+                        sb.Append((int)c);
                     sb.Append(";");
                 }
             }

@@ -144,7 +144,11 @@ namespace PELRAVIA {
 		}
 
 		public override void SkipBytes(int numBytes) {
-			FillBuffer(m_buffer, numBytes);
+			while(numBytes > 0) {
+				int n = Math.Min(numBytes, m_buffer.Length);
+				FillBuffer(m_buffer, n);
+				numBytes -= n;
+			}
 		}
 
 		public override void FillBuffer(byte[] buffer, int numBytes) {
@@ -186,14 +190,14 @@ namespace PELRAVIA {
 
 		// NOTE: this is slow and should not be used for performance sensitive things
 		public override void Read(byte[] buffer, int offset, int count) {
-			do {
+			while(count > 0) {
 				int num = m_stream.Read(buffer, offset, count);
 				if(num == 0) {
-					break;
+					throw new System.IO.EndOfStreamException("read beyond eof");
 				}
 				offset += num;
 				count -= num;
-			} while(count > 0);
+			}
 
 			if(offset != buffer.Length) {
 				byte[] arr = new byte[offset];

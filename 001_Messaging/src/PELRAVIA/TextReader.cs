@@ -248,15 +248,15 @@ public class TextReader : IReader
                       break;
 
                     default:
-                      throw new ParseException("Unexpected token: " + t.Type.ToString(), t.StartLine, t.StartOff);
+                      throw new ParseException("Unexpected token: " + name.Type.ToString(), name.StartLine, name.StartOff);
                   }
 
                 return true;
               }
 
-            // Any other token where a member was expected, such as a stray value with no name,
-            // ends reading by returning false without throwing.
-            return false;
+            // Any other token where a member was expected, such as a stray value with no name, is
+            // an error.
+            throw new ParseException("Unexpected token: " + t.Type.ToString(), t.StartLine, t.StartOff);
           }
       }
 

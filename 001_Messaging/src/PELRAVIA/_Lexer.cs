@@ -152,7 +152,7 @@ class _Lexer
                           yield return new _Token
                             {
                               Type = _TokenType.Identifier,
-                              StartOff = _off,
+                              StartOff = _off - l,
                               StartLine = line,
                               IdentifierValue = b.ToString()
                             };
@@ -288,8 +288,10 @@ class _Lexer
                        *  ' ' or space or nl -> 0 (only zero needs this)
                        *
                        *  Special handling for '0':
-                       *   If the next character is whitespace, this is a character for "0"
-                       *   If followed any other character, assume a real number is coming
+                       *   If the next character is a digit, '.', 'e', 'E' or 'l', assume a real
+                       *   number is coming
+                       *   If followed by any other character, this is "0", and that character
+                       *   starts the next token
                        */
                       c = _Read();
                       if(c == 0)
@@ -301,16 +303,19 @@ class _Lexer
                         g = true;
                       else if(c == 's')
                         foreign = true;
-                      else if(Char.IsWhiteSpace(c))
+                      else if(!(Char.IsDigit(c) || c == '.' || c == 'e' || c == 'E' || c == 'l'))
                         isZero = true;
 
                       // The marker character is kept in b, so hex parsing later skips the first
                       // two characters ("0x").
-                      b.Append(c);
+                      if(!isZero)
+                        {
+                          b.Append(c);
 
-                      c = _Read();
-                      if(c == 0)
-                        yield break;
+                          c = _Read();
+                          if(c == 0)
+                            yield break;
+                        }
                     }
                   else
                     {
@@ -378,10 +383,10 @@ class _Lexer
                       r.IntValue = 0;
                       yield return r;
 
-                      /* The character after the whitespace starts the next token */
+                      /* The character after the zero starts the next token */
                       keep = true;
-                      // continue goes back to the top with keep set, so the whitespace after the
-                      // zero is looked at again and then skipped.
+                      // continue goes back to the top with keep set, so the character after the
+                      // zero is looked at again (whitespace is then skipped).
                       continue;
                     }
 
