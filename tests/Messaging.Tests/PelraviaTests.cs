@@ -139,9 +139,10 @@ namespace Messaging.Tests
         }
 
         [Fact]
-        public void NumbersEndRightBeforeTheNextToken()
+        public void NumbersAndGuidsEndRightBeforeTheNextToken()
         {
-            var r = _Reader("V1 { L { a -5} h 0x1F z 0}");
+            var g = Guid.NewGuid();
+            var r = _Reader("V1 { L { a -5} h 0x1F M { g 0g" + g + "} B { b 0g{" + g + "}} z 0}");
             r.Read();
             r.Read();
             Assert.Equal("L", r.Name);
@@ -151,6 +152,14 @@ namespace Messaging.Tests
             Assert.Equal(DataType.EndOfElementList, r.DataType);
             r.Read();
             Assert.Equal(("h", 31), (r.Name, r.Int32));
+            foreach (string name in new[] { "g", "b" })
+            {
+                r.Read();
+                r.Read();
+                Assert.Equal((name, g), (r.Name, r.Guid));
+                r.Read();
+                Assert.Equal(DataType.EndOfElementList, r.DataType);
+            }
             r.Read();
             Assert.Equal(("z", 0), (r.Name, r.Int32));
             r.Read();

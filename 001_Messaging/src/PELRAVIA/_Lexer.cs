@@ -332,18 +332,23 @@ class _Lexer
 
                       StringBuilder sb = new StringBuilder();
                       // Braces are kept in b but left out of sb, so new Guid gets just the hex
-                      // digits and dashes. A badly formed GUID makes the Guid constructor throw
-                      // FormatException, and this is not wrapped.
-                      while(IsGuidChar(c))
+                      // digits and dashes. A '}' belongs to the GUID only when it opened with '{'.
+                      // A badly formed GUID makes the Guid constructor throw FormatException, and
+                      // this is not wrapped.
+                      bool braced = c == '{';
+                      while(IsGuidChar(c) && (braced || c != '}'))
                         {
                           b.Append(c);
 
                           if(IsHexDigit(c) || c == '-')
                             sb.Append(c);
 
+                          bool closed = c == '}';
                           c = _Read();
                           if(c == 0)
                             yield break;
+                          if(closed)
+                            break;
                         }
 
                       string guid = sb.ToString();
@@ -351,6 +356,7 @@ class _Lexer
                       r.Type = _TokenType.Guid;
                       r.GuidValue = new Guid(guid);
                       yield return r;
+                      keep = true;
                       goto LOOP;
                     }
 
