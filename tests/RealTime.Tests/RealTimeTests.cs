@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Base;
@@ -47,6 +49,26 @@ namespace RealTime.Tests
         }
 
         [Fact]
+        public async Task A_SilentServer_EachCallAnswersOnce()
+        {
+            // Holds the NTP port without answering, so a fetch fails only at its 5 s receive timeout.
+            using(new UdpClient(new IPEndPoint(IPAddress.Loopback, 123)))
+            {
+                var first = new List<Status>();
+                var second = new TaskCompletionSource<Result<DateTime>>();
+                Eldelin.RealTime.GetUtcNowSafe(100, r => { lock(first) first.Add(r.Status); });
+                await Task.Delay(300);
+                // Waits for the first call's fetch, which is still in flight.
+                Eldelin.RealTime.GetUtcNowSafe(-1, r => second.TrySetResult(r));
+                Assert.Same(second.Task, await Task.WhenAny(second.Task, Task.Delay(8000)));
+                Assert.Equal(Status.NetworkError, second.Task.Result.Status);
+                await Task.Delay(300);
+                lock(first)
+                    Assert.Equal(new[] { Status.NetworkTimeout }, first);
+            }
+        }
+
+        [Fact]
         public async Task B_StandIn_CorrectsClockRightAfterInitialize()
         {
             NtpStub.Start(new[] { "--ntp-offset-ms", "3600000" });
@@ -58,6 +80,16 @@ namespace RealTime.Tests
             _AnHourAhead(Eldelin.RealTime.Now, DateTime.Now);
             Assert.InRange(Eldelin.RealTime.UnixNow - DateTimeOffset.UtcNow.ToUnixTimeSeconds(), 3590, 3610);
             Assert.InRange(EldelinRegistry.Get("Client", "clockskew").Double, 3590000, 3610000);
+        }
+
+        [Fact]
+        public async Task C_RecentFetch_AnswersOnce()
+        {
+            var got = new List<Status>();
+            Eldelin.RealTime.GetUtcNowSafe(100, r => { lock(got) got.Add(r.Status); });
+            await Task.Delay(400);
+            lock(got)
+                Assert.Equal(new[] { Status.Success }, got);
         }
     }
 

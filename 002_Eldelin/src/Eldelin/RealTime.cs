@@ -144,6 +144,8 @@ namespace Eldelin
             {
                _FetchTimeFromServer(result => {
                   finished = true;
+                  if(aborted)
+                     return;
                   if(result.IsSuccess)
                   {
                      cx.Post(() =>
@@ -164,11 +166,14 @@ namespace Eldelin
             bool gotNetworkTime = false;
             // Polls every 50 ms until the other fetch reports or the timeout flag is set; with
             // timeout_ms of -1 only the fetch can end the loop.
-            while(!gotNetworkTime && !aborted)
+            while(!gotNetworkTime && !aborted && fetchingTimeLast)
             {
                Thread.Sleep(50);
                lock(_skewUpdateLock)
+               {
                   gotNetworkTime = _gotNetworkTime;
+                  fetchingTimeLast = _fetchingTime;
+               }
             }
             finished = true;
             // An aborted wait posts nothing, because the timeout callback has already answered.
