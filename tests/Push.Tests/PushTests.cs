@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
@@ -104,6 +107,48 @@ namespace Push.Tests
          await Until(() => Count(" ack") > acks);
          await Post("/push2/drop/", "");
          await Note("v2 again");
+      }
+
+      class OtherManager : ZalsabexPushVer2
+      {
+         public OtherManager(string url) : base("eldelin/retries", "tests")
+         {
+            _pushconnurl = url;
+         }
+      }
+
+      [Fact]
+      public async Task Version2RetryDelayGrowsWhileTheConnectorRefuses()
+      {
+         await Use(true);
+         var port = new TcpListener(IPAddress.Loopback, 0);
+         port.Start();
+         string url = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
+         port.Stop();
+         // A push manager that names itself as the connector, so each websocket connect gets a 200.
+         var manager = new HttpListener();
+         manager.Prefixes.Add(url);
+         manager.Start();
+         var answer = Encoding.UTF8.GetBytes("{\"address\": \"" + url.Replace("http:", "ws:") + "\", \"reconnectDelayMs\": 50}");
+         _ = Task.Run(async () =>
+         {
+            while(true)
+            {
+               var cx = await manager.GetContextAsync();
+               cx.Response.OutputStream.Write(answer, 0, answer.Length);
+               cx.Response.Close();
+            }
+         });
+         string log = Path.Combine(Base.Utils.GetLocalApplicationDataDirectory(), "Logs", "log.txt");
+         int from = File.ReadAllText(log).Length;
+         var push = new OtherManager(url);
+         var delays = new List<int>();
+         push.Start();
+         await Until(() => (delays = Regex.Matches(File.ReadAllText(log).Substring(from), @"\[push2\] retrying connection in (\d+)ms")
+            .Select(m => int.Parse(m.Groups[1].Value)).ToList()).Count >= 8);
+         push.Stop();
+         manager.Stop();
+         Assert.Contains(delays, d => d >= 50);
       }
 
       [Fact]

@@ -344,16 +344,15 @@ namespace Eldelin
 
             using(var ws = _websocket)
             {
-               // Clears the pending flag and resets backoff before connecting, so a failure here
-               // starts again at the smallest delay.
+               // Clears the pending flag before connecting, so a failure here schedules a retry.
                _inprogress = false;
-               _retries = 1;
                Log.WriteTrace("[push2] connecting to push2 connector at {0}", ws_url);
                await ws.ConnectAsync(ws_url, _ctok_source.Token);
                if(ws.State == WebSocketState.Open)
                {
                   await ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(subscribe)), WebSocketMessageType.Binary, true, _ctok_source.Token);
                   Log.WriteTrace("[push2] connected to push2 connector at {0}", ws_url);
+                  _retries = 1;
 
                   while(ws.State == WebSocketState.Open)
                   {
