@@ -53,6 +53,7 @@ namespace Eldelin.Tests
             Assert.Equal("on", Read(zip, "ZalsabexSettings/some_setting"));
             Assert.Equal("1.5", Read(zip, "ZalsabexRegistry/Test/value"));
             Assert.Equal("file body", Read(zip, "a/b/c.txt"));
+            Assert.Equal(Utils.RunProcess("dmesg", null, out _) == 0, zip.GetEntry("dmesg.txt") != null);
          }
       }
 

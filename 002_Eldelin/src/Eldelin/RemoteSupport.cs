@@ -25,7 +25,12 @@ namespace Eldelin {
 
                         var ws = new System.Net.WebSockets.ClientWebSocket();
 
-                        await ws.ConnectAsync(new Uri(url), new CancellationTokenSource(5000).Token);
+                        try {
+                            await ws.ConnectAsync(new Uri(url), new CancellationTokenSource(5000).Token);
+                        } catch {
+                            ws.Dispose();
+                            throw;
+                        }
     
                         _moo = new MooConnection(new MooClientWebSocketTransport(ws));
                         ws = null;
@@ -50,7 +55,8 @@ namespace Eldelin {
                     _moo.Disconnected    += reason => Dispose();
                     _moo.Start();
                 }
-                catch (Exception) {
+                catch (Exception ex) {
+                    Log.WriteError("[remotesupport] " + ex.ToString());
                     Dispose();
                 }
             });
