@@ -198,12 +198,6 @@ namespace PELRAVIA {
 				offset += num;
 				count -= num;
 			}
-
-			if(offset != buffer.Length) {
-				byte[] arr = new byte[offset];
-				Buffer.BlockCopy(buffer, 0, arr, 0, offset);
-				buffer = arr;
-			}
 		}
 		// NOTE: this is slow and should not be used for performance sensitive things
 		public override byte[] ReadBytes(int count) {
