@@ -50,13 +50,11 @@ class _Lexer
 
         /* Keep track of the current line number and offset with respect to
          * the beginning of the file */
-        ushort u = (ushort)b;
-
         _off++;
-        if(u == '\n')
+        if(b == '\n')
           _line++;
 
-        return (char)u;
+        return (char)b;
       }
 
     // Checks to see if the given character is in [0-9A-Fa-f]
@@ -267,11 +265,11 @@ class _Lexer
                   StringBuilder b = new StringBuilder();
                   b.Append(c);
 
-                  // Only one of g, xhex, foreign and isZero can be set, and which one depends only
+                  // Only one of guid, xhex, sooid and isZero can be set, and which one depends only
                   // on the character after a leading '0'.
-                  bool g = false;
+                  bool guid = false;
                   bool xhex = false;
-                  bool foreign = false;
+                  bool sooid = false;
                   bool isZero = false;
 
                   /* It can get tricky here because we accept hex and float
@@ -300,9 +298,9 @@ class _Lexer
                       if(c == 'x')
                         xhex = true;
                       else if(c == 'g')
-                        g = true;
+                        guid = true;
                       else if(c == 's')
-                        foreign = true;
+                        sooid = true;
                       else if(!(Char.IsDigit(c) || c == '.' || c == 'e' || c == 'E' || c == 'l'))
                         isZero = true;
 
@@ -326,7 +324,7 @@ class _Lexer
                     }
 
                   /* GUIDS */
-                  if(g)
+                  if(guid)
                     {
                       /* {88909E99-1C6D-4C29-25273DE362FC} */
 
@@ -351,10 +349,8 @@ class _Lexer
                             break;
                         }
 
-                      string guid = sb.ToString();
-
                       r.Type = _TokenType.Guid;
-                      r.GuidValue = new Guid(guid);
+                      r.GuidValue = new Guid(sb.ToString());
                       yield return r;
                       keep = true;
                       goto LOOP;
@@ -396,7 +392,7 @@ class _Lexer
                       continue;
                     }
 
-                  else if(foreign)
+                  else if(sooid)
                     {
                       // The text after "0s" must be a quoted string using the same quote and
                       // escape rules as ordinary strings; it is then handed to Sooid.Parse.
