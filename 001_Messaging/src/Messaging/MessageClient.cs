@@ -63,7 +63,7 @@ namespace Messaging {
         public void SendRequest(IMessage m, MessageResponseCallback cb) {
             m.Validate(m.MessageTypeName);
             // this allows the caller to invoke the request back on the callers context
-            var ctx = System.Threading.SynchronizationContext.Current;
+            var ctx = SynchronizationContext.Current;
 
             int now;
             lock(_lock) {

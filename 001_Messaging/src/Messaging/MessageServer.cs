@@ -124,7 +124,7 @@ namespace Messaging {
                     }
                     _DispatchRequest(m, requestid);
                 } catch(Exception e) {
-                    Base.Log.WriteError("Error processing message of type: " + m.MessageTypeName + ":\n" + e.ToString());
+                    Log.WriteError("Error processing message of type: " + m.MessageTypeName + ":\n" + e.ToString());
                 }
             }
         }

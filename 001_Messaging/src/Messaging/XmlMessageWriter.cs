@@ -19,7 +19,7 @@ namespace Messaging
         internal void BeginMessage(string typename, bool isFinal, int requestId)
         {
             _xw.WriteStartElement("message"); 
-            _xw.WriteAttributeString("type", typename.ToString());
+            _xw.WriteAttributeString("type", typename);
             // The attribute is written only when the message is not final. The decoder treats a
             // missing nonfinal as final.
             if (!isFinal)

@@ -216,16 +216,16 @@ namespace PELRAVIA {
 
 		public override UInt32 ReadUInt32() {
 			FillBuffer(4);
-			return (UInt32)(((m_buffer[3]) | (UInt32)((m_buffer[2]) << 8) | ((UInt32)m_buffer[1]) << 16) | ((UInt32)m_buffer[0]) << 24);
+			return ((m_buffer[3]) | (UInt32)((m_buffer[2]) << 8) | ((UInt32)m_buffer[1]) << 16) | ((UInt32)m_buffer[0]) << 24;
 		}
 		public override Int32 ReadInt32() {
 			FillBuffer(4);
-			return (Int32)(((m_buffer[3]) | ((m_buffer[2]) << 8) | ((Int32)m_buffer[1]) << 16) | ((Int32)m_buffer[0]) << 24);
+			return ((m_buffer[3]) | ((m_buffer[2]) << 8) | (m_buffer[1]) << 16) | (m_buffer[0]) << 24;
 		}
 		public override Int64 ReadInt64() {
 			FillBuffer(8);
-			return (Int64)(((Int64)m_buffer[7]) | ((Int64)m_buffer[6] << 8) | ((Int64)m_buffer[5] << 16) | ((Int64)m_buffer[4] << 24) |
-				((Int64)m_buffer[3] << 32) | ((Int64)m_buffer[2] << 40) | ((Int64)m_buffer[1] << 48) | ((Int64)m_buffer[0] << 56));
+			return ((Int64)m_buffer[7]) | ((Int64)m_buffer[6] << 8) | ((Int64)m_buffer[5] << 16) | ((Int64)m_buffer[4] << 24) |
+				((Int64)m_buffer[3] << 32) | ((Int64)m_buffer[2] << 40) | ((Int64)m_buffer[1] << 48) | ((Int64)m_buffer[0] << 56);
 		}
 	}
 }
