@@ -13,7 +13,7 @@ namespace Eldelin {
             try {
                 jtext = msg.Content.AsString();
             } catch (System.Exception e) {
-                throw new System.Exception(string.Format("could not get content from moo message"), e);
+                throw new System.Exception("could not get content from moo message", e);
             }
 
             try {

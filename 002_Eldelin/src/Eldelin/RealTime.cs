@@ -106,7 +106,7 @@ namespace Eldelin
          bool aborted = false;
          if(_useSystemTime)
          {
-            cbResult((DateTime.UtcNow));
+            cbResult(DateTime.UtcNow);
             return;
          }
          // This thread will sit and wait for the network thread to return within a while loop
@@ -276,7 +276,7 @@ namespace Eldelin
                s.ReceiveTimeout = 5000;
                s.SendTimeout = 5000;
                s.Connect(ipEndPoint);
-               for (int i = 1; i < 48; i++)
+               for (int i = 1; i < ntpData.Length; i++)
                   ntpData[i] = 0; // zero down the rest of the packet
                s.Send(ntpData);
                s.Receive(ntpData);

@@ -1,11 +1,9 @@
 using System;
 using System.Net.WebSockets;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Base;
-using Base.IO;
 using Zalsabex.Moo;
 
 namespace Eldelin {
@@ -23,17 +21,16 @@ namespace Eldelin {
                     if (u.Scheme == "ws" || u.Scheme == "wss") {
                         System.Net.ServicePointManager.FindServicePoint(u).ConnectionLimit = 20;
 
-                        var ws = new System.Net.WebSockets.ClientWebSocket();
+                        var ws = new ClientWebSocket();
 
                         try {
-                            await ws.ConnectAsync(new Uri(url), new CancellationTokenSource(5000).Token);
+                            await ws.ConnectAsync(u, new CancellationTokenSource(5000).Token);
                         } catch {
                             ws.Dispose();
                             throw;
                         }
     
                         _moo = new MooConnection(new MooClientWebSocketTransport(ws));
-                        ws = null;
                     } else if (u.Scheme == "mootcp") {
                         // mootcp://host:port/path/<uuid>
                         var tcp  = new System.Net.Sockets.TcpClient(u.Host, u.Port);
@@ -48,7 +45,6 @@ namespace Eldelin {
                         }
                         await tcp.GetStream().WriteAsync(g.ToByteArray(), 0, 16);
                         _moo = new MooConnection(new MooSocketTransport(tcp.Client));
-                        tcp = null;
                     }
 
                     _moo.RequestReceived += this.ev_command;

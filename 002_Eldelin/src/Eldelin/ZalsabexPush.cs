@@ -87,7 +87,7 @@ namespace Eldelin
          _cache_myinfo = info;
          _pushconnurl = pushconnurl;
          _nopush = EldelinCommandLine.Get("nopush") == "1";
-         _pushtimeout = System.Convert.ToInt32(EldelinCommandLine.Get("pushtimeoutms") ?? "100000");
+         _pushtimeout = Convert.ToInt32(EldelinCommandLine.Get("pushtimeoutms") ?? "100000");
 
          Bits.SetMyInfo("pushid", _device_id);
       }
@@ -157,7 +157,7 @@ namespace Eldelin
             // falls anywhere in 0 to 299999 ms.
             var timeout = _r.Next(_pushtimeout * _retries++);
 
-            if (ZalsabexPush.PushVersion == version)
+            if (PushVersion == version)
             {
                Log.WriteTrace("[push{0}] retrying connection in {1}ms", version, timeout);
             }
@@ -172,7 +172,7 @@ namespace Eldelin
          Log.WriteDebug($"[push] Push version bit has changed to {bit.GetBool(true)}");
          // A random delay of up to 10 seconds spreads reconnects across many clients when the flag
          // changes.
-         var connect_in = new System.Random().Next(10000);
+         var connect_in = new Random().Next(10000);
 
          // Tear down whatever push shenanigans are in progress
          if(Instance == InstanceV1)
@@ -206,7 +206,7 @@ namespace Eldelin
    public class ZalsabexPushVer2 : ZalsabexPush
    {
       CancellationTokenSource _ctok_source;
-      System.Net.WebSockets.ClientWebSocket _websocket;
+      ClientWebSocket _websocket;
 
       public ZalsabexPushVer2(string deviceid, string info)
       {
@@ -263,7 +263,7 @@ namespace Eldelin
          lock(_lock)   // make sure we don't come in and mess things up
          {
             // A leftover version 1 timer firing on this instance must not connect.
-            if(ZalsabexPush.PushVersion == 1)
+            if(PushVersion == 1)
                return;
 
             if((_enabled % 2) == 0)

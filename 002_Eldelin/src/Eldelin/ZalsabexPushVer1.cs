@@ -40,7 +40,7 @@ namespace Eldelin
          lock(_lock)
          {
             // A leftover version 2 timer firing on this instance must not poll.
-            if(ZalsabexPush.PushVersion == 2)
+            if(PushVersion == 2)
                return;
             if((_enabled % 2) == 0)
                return;

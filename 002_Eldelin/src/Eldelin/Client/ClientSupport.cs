@@ -28,7 +28,7 @@ namespace Eldelin.Client {
         }
 
         public static string DumpSupportPackage(bool pullraatserver = true) {
-            string datadir = Base.Utils.GetLocalApplicationDataDirectory();
+            string datadir = Utils.GetLocalApplicationDataDirectory();
             string raatdir = Path.Combine(Path.GetDirectoryName(datadir), "RAATServer");
 
             LongPathDirectory.CreateDirectory(Path.Combine(datadir, "Temp"));
@@ -125,7 +125,7 @@ namespace Eldelin.Client {
 
                         etcdir = Path.Combine(datadir, "Database", "Registry");
                         if (Directory.Exists(etcdir)) {
-                            foreach (var etcfile in Base.Utils.IterateFilesRecursively(etcdir)) {
+                            foreach (var etcfile in Utils.IterateFilesRecursively(etcdir)) {
                                 entry = new ZipEntry("ZalsabexRegistry/" + etcfile.Substring(etcdir.Length + 1).Replace('\\', '/'));
                                 zip.PutNextEntry(entry);
                                 using (var txt = File.Open(etcfile, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete | FileShare.Write)) {
@@ -177,7 +177,7 @@ namespace Eldelin.Client {
                         var up = new RemoteSupportUploader(fn, jd.GetString("url"));
                         await up.Start();
 
-                        var zipfile = Eldelin.Client.ClientSupport.DumpSupportPackage(pullraatserver);
+                        var zipfile = DumpSupportPackage(pullraatserver);
                         try {
                             using (var fs = File.OpenRead(zipfile)) {
                                 await up.Finish(fs);

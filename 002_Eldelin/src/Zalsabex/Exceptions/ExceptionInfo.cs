@@ -50,7 +50,7 @@ namespace Zalsabex.Exceptions {
         public ExceptionInfo(Exception objException, string prefix = null) {
             this.Source = Eldelin.Debug.Source;
             this.Version = Eldelin.Debug.Version;
-            this.SystemInfo = Zalsabex.Exceptions.ExceptionUtils.SysInfoToString();
+            this.SystemInfo = ExceptionUtils.SysInfoToString();
 
             try {
                 this.ExceptionType = objException.GetType().FullName;
