@@ -25,9 +25,9 @@ namespace Messaging
                 String n = t.FullName;
                 if (_cached.TryGetValue(n, out enumValues))
                 {
-                    int enumvals;
-                    if (enumValues.TryGetValue(enumstring, out enumvals))
-                        return enumvals;
+                    int enumval;
+                    if (enumValues.TryGetValue(enumstring, out enumval))
+                        return enumval;
                     // the was with an unknown enum. if it was a dynamic message, add it to pending unknown val
                     if (dynamicmessage == null)
                         dynamicmessage = new DynamicMessage();
